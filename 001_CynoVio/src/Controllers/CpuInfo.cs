@@ -1,0 +1,10 @@
+namespace CynoVio.Controllers
+{
+    /// <summary>
+    /// Declares nothing beyond a public parameterless constructor.
+    /// </summary>
+    public class CpuInfo : HardwareInfo
+    {
+        public CpuInfo() { }
+    }
+}
