@@ -57,8 +57,8 @@ public class MyInstallerClass : System.Configuration.Install.Installer
                     }
                     Process p = new Process();
                     p.StartInfo.UseShellExecute = true;
-                    // The path is quoted because the source folder may contain spaces.
-                    p.StartInfo.FileName = "\"" + this.Context.Parameters["sourceDir"] + "pidread.exe\"";
+                    // The path is not quoted: shell execute runs a path with spaces as it is.
+                    p.StartInfo.FileName = this.Context.Parameters["sourceDir"] + "pidread.exe";
                     // The first argument is the first character of sourceDir, the drive letter
                     // ("D:\" gives "D"). The second is the quoted product data folder.
                     p.StartInfo.Arguments = this.Context.Parameters["sourceDir"].Substring(0, 1) + " \""
