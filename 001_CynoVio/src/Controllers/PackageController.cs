@@ -739,7 +739,7 @@ if (repositories.ContainsKey("aadc")==true)
 		{
 			NewestVersion.QueueInstallPackage(UpdatePackageName,
 				Program.RegistryConfig.DCDSDownloadLocation+"\\dcds",
-				System.Environment.SpecialFolder.DesktopDirectory.ToString());
+				System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory));
 			NewestVersion.InstallPackage(UpdatePackageName);
 
 			String ProcessName="aadc."+NewestVersion.Number.ToString()+"."+UpdatePackageName;
@@ -1086,9 +1086,10 @@ if (repositories.ContainsKey("aadc")==true)
 							Program.RegistryConfig.CleanShutdown=false;
 							break;
 						}
+						case ServerConnectState.CONNECT_STATE_DEFRAG_CACHE:
 						case ServerConnectState.CONNECT_STATE_REPAIR_CACHE:
 						{
-							switch (repairStatus)
+							switch (ConnectStatus==ServerConnectState.CONNECT_STATE_DEFRAG_CACHE ? (RepairState)defragStatus : repairStatus)
 							{
 								case RepairState.REPAIR_STATE_SUCCESS:
 								{
@@ -1319,7 +1320,7 @@ if (repositories.ContainsKey("aadc")==true)
 										{
 											NewestVersion.QueueInstallPackage(UpdatePackageName,
 												Program.RegistryConfig.DCDSDownloadLocation+"\\dcds",
-												System.Environment.SpecialFolder.DesktopDirectory.ToString());
+												System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory));
 											NewestVersion.InstallPackage(UpdatePackageName);
 
 											String ProcessName="aadc."+NewestVersion.Number.ToString()+"."+UpdatePackageName;
@@ -1601,7 +1602,7 @@ if (repositories.ContainsKey("aadc")==true)
 			else
 				P.StartInfo.WorkingDirectory = Program.RegistryConfig.GameInstallDir + "System";
 
-			P.StartInfo.FileName="ArmyOps.exe";
+			P.StartInfo.FileName=Path.Combine(P.StartInfo.WorkingDirectory, "ArmyOps.exe");
 			P.Start();
 
 			P.Close();
@@ -1621,7 +1622,7 @@ if (repositories.ContainsKey("aadc")==true)
 			else
 				P.StartInfo.WorkingDirectory = Program.RegistryConfig.GameInstallDir + "System\\pbsetup";
 
-			P.StartInfo.FileName="pbsetup.exe";
+			P.StartInfo.FileName=Path.Combine(P.StartInfo.WorkingDirectory, "pbsetup.exe");
 			P.Start();
 
 			P.Close();
@@ -1641,7 +1642,7 @@ if (repositories.ContainsKey("aadc")==true)
 			else
 				P.StartInfo.WorkingDirectory = Program.RegistryConfig.GameInstallDir + "System";
 
-			P.StartInfo.FileName="AAEditor.exe";
+			P.StartInfo.FileName=Path.Combine(P.StartInfo.WorkingDirectory, "AAEditor.exe");
 			P.Start();
 
 			P.Close();
@@ -1660,7 +1661,7 @@ if (repositories.ContainsKey("aadc")==true)
 
 			P.StartInfo.WorkingDirectory = Program.RegistryConfig.AASMDir;
 
-			P.StartInfo.FileName="AA Server Manager.exe";
+			P.StartInfo.FileName=Path.Combine(P.StartInfo.WorkingDirectory, "AA Server Manager.exe");
 			P.Start();
 
 			P.Close();

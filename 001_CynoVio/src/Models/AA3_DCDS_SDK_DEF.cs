@@ -1027,12 +1027,13 @@ namespace CynoVio.Models
 				useUserConfig_int = 0;
 			}
 			
+			// The native data_set_flag comes first: the user set when useUserConfig is true.
 			rc = aa3_dcds_set_throttling_values(
 				this,
+				useUserConfig_int==1 ? (int)DataSetFlags.AA3_DCDS_DATA_SET_USER : (int)DataSetFlags.AA3_DCDS_DATA_SET_MASTER,
 				outThreshold,
 				inThreshold,
-				hostThreshold,
-				useUserConfig_int);
+				hostThreshold);
 			
 			return rc;
 		}
@@ -1068,6 +1069,7 @@ namespace CynoVio.Models
 			/// The native calls return these as negative return codes. Any code at zero or above is
 			/// success, which is why GetVersion and GetPackageName test rc &gt;= 0.
 			/// </summary>
+			AA3_DCDS_RC_OK = 0,
 			AA3_DCDS_RC_BAD_AVAILABILITY_ENTRY = -1,
 			AA3_DCDS_RC_BAD_HASH_FOR_SEGMENT = -2,
 			AA3_DCDS_RC_BAD_PACKAGE_ID = -3,
