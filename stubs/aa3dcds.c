@@ -227,6 +227,7 @@ int aa3_dcds_init(void *sdk, const char *host, int master_port, const char *user
 	}
 	closedir(d);
 	initialized = 1;
+	package_count = 0;
 	rc = load_catalog();
 	if (rc == RC_OK) {
 		free(news);
@@ -287,6 +288,7 @@ int aa3_dcds_free(void *sdk)
 		close(listen_fd);
 	listen_fd = -1;
 	initialized = 0;
+	package_count = 0; /* a running install keeps its package: the entries are not freed */
 	pthread_mutex_unlock(&lock);
 	return RC_OK;
 }
