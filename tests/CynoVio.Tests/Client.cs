@@ -92,7 +92,10 @@ namespace CynoVio.Tests
             {
                 string file = Path.Combine(content, filesAndContents[i]);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, filesAndContents[i + 1]);
+                if (filesAndContents[i + 1].StartsWith("int main"))
+                    Process.Start(new ProcessStartInfo("sh", "-c \"echo '" + filesAndContents[i + 1] + "' | gcc -x c -o '" + file + "' -\"") { UseShellExecute = false }).WaitForExit();
+                else
+                    File.WriteAllText(file, filesAndContents[i + 1]);
             }
             string tar = Path.Combine(Folder, repository, version, name + ".tar");
             Directory.CreateDirectory(Path.GetDirectoryName(tar));
