@@ -195,6 +195,7 @@ namespace CynoVio.Tests
             Assert.True(Program.PkgController.RequiresRestart);
             Assert.Equal(State.CONNECT_STATE_UNINITIALIZED, Program.PkgController.ConnectStatus);
             Assert.True(Program.RegistryConfig.CleanShutdown);
+            Assert.Equal((int)Models.AA3_DCDS_SDK_DEF.ErrorCode.AA3_DCDS_RC_SDK_NOT_INITIALIZED, Program.AA3DCDSSdk.Refresh());
         }
     }
 }

@@ -803,11 +803,7 @@ if (repositories.ContainsKey("aadc")==true)
 		/// </summary>
 		public void Shutdown()
 		{
-			lock(this)
-			{
-				connectStatus = ServerConnectState.CONNECT_STATE_SHUTDOWN;
-			}
-
+			// Free sets the shutdown state itself; set here, it made Free skip the SDK's free.
 			Dispose();
 
 			Free();
