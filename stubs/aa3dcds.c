@@ -96,6 +96,17 @@ static package_t *find(int id)
 	return NULL;
 }
 
+/* Locks the state and finds the package; on an error the lock is given back. */
+static int lock_package(int id, package_t **p)
+{
+	pthread_mutex_lock(&lock);
+	*p = find(id);
+	if (initialized && *p)
+		return RC_OK;
+	pthread_mutex_unlock(&lock);
+	return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
+}
+
 typedef struct { char *data; size_t len; } buffer_t;
 
 static size_t to_buffer(char *p, size_t size, size_t n, void *user)
@@ -374,58 +385,57 @@ static int add_unique(const char *s, int n)
 	return n + 1;
 }
 
-int aa3_dcds_get_repository_list(void *sdk, int *count, const char ***list)
+/* Locks the state and sizes the result arrays; on an error the lock is given back. */
+static int lock_lists(int *count)
 {
-	int i, n = 0;
-	(void)sdk;
 	pthread_mutex_lock(&lock);
+	*count = 0;
 	if (!initialized) {
 		pthread_mutex_unlock(&lock);
-		*count = 0;
 		return RC_SDK_NOT_INITIALIZED;
 	}
 	names_out = realloc(names_out, (package_count + 1) * sizeof *names_out);
+	ids_out = realloc(ids_out, (package_count + 1) * sizeof *ids_out);
+	return RC_OK;
+}
+
+/* The repositories (repo NULL), or the REPO/VERSION paths of one repository, each once. */
+static int unique_list(const char *repo, int *count, const char ***list)
+{
+	int i, n = 0, rc = lock_lists(count);
+	if (rc != RC_OK)
+		return rc;
 	for (i = 0; i < package_count; i++)
-		n = add_unique(packages[i]->repo, n);
+		if (!repo)
+			n = add_unique(packages[i]->repo, n);
+		else if (strcmp(packages[i]->repo, repo) == 0)
+			n = add_unique(packages[i]->version_path, n);
 	pthread_mutex_unlock(&lock);
 	*count = n;
 	*list = names_out;
 	return RC_OK;
 }
 
+int aa3_dcds_get_repository_list(void *sdk, int *count, const char ***list)
+{
+	(void)sdk;
+	return unique_list(NULL, count, list);
+}
+
 int aa3_dcds_get_repository_version_list(void *sdk, const char *repo, int *count, const char ***list)
 {
-	int i, n = 0;
+	int rc = unique_list(repo, count, list);
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	if (!initialized) {
-		pthread_mutex_unlock(&lock);
-		*count = 0;
-		return RC_SDK_NOT_INITIALIZED;
-	}
-	names_out = realloc(names_out, (package_count + 1) * sizeof *names_out);
-	for (i = 0; i < package_count; i++)
-		if (strcmp(packages[i]->repo, repo) == 0)
-			n = add_unique(packages[i]->version_path, n);
-	pthread_mutex_unlock(&lock);
-	*count = n;
-	*list = names_out;
-	return n ? RC_OK : RC_NOT_FOUND;
+	return rc == RC_OK && *count == 0 ? RC_NOT_FOUND : rc;
 }
 
 int aa3_dcds_get_package_list(void *sdk, const char *repo, const char *version, int *count,
 	const char ***names, int **ids)
 {
-	int i, n = 0;
+	int i, n = 0, rc = lock_lists(count);
 	(void)sdk; (void)repo;
-	pthread_mutex_lock(&lock);
-	if (!initialized) {
-		pthread_mutex_unlock(&lock);
-		*count = 0;
-		return RC_SDK_NOT_INITIALIZED;
-	}
-	names_out = realloc(names_out, (package_count + 1) * sizeof *names_out);
-	ids_out = realloc(ids_out, (package_count + 1) * sizeof *ids_out);
+	if (rc != RC_OK)
+		return rc;
 	for (i = 0; i < package_count; i++)
 		if (strcmp(packages[i]->version_path, version) == 0) {
 			names_out[n] = packages[i]->name;
@@ -441,18 +451,13 @@ int aa3_dcds_get_package_list(void *sdk, const char *repo, const char *version, 
 int aa3_dcds_package_status(void *sdk, int id, int *status)
 {
 	package_t *p;
-	int rc = RC_OK;
+	int rc;
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized)
-		rc = RC_SDK_NOT_INITIALIZED;
-	else if (!p)
-		rc = RC_BAD_PACKAGE_ID;
-	else
-		*status = p->status;
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
+	*status = p->status;
 	pthread_mutex_unlock(&lock);
-	return rc;
+	return RC_OK;
 }
 
 static void url_of(char *dst, size_t size, package_t *p)
@@ -488,14 +493,11 @@ int aa3_dcds_get_download_progress(void *sdk, int id, unsigned long long *total,
 	int *bps_total_down, int *bps_recent_down, int *percent)
 {
 	package_t *p;
+	int rc;
 	double t = now();
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	if (!p->size_known)
 		learn_size(p);
 	*total = p->total;
@@ -636,14 +638,11 @@ static void *download_thread(void *arg)
 int aa3_dcds_download_package(void *sdk, int id)
 {
 	package_t *p;
+	int rc;
 	pthread_t thread;
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	if (p->status != ST_AVAILABLE && p->status != ST_PARTIAL) {
 		pthread_mutex_unlock(&lock);
 		return RC_BAD_STATE;
@@ -663,13 +662,10 @@ int aa3_dcds_download_package(void *sdk, int id)
 static int end_download(int id, int command)
 {
 	package_t *p;
+	int rc;
 	char part[4200];
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	if (p->status == ST_DOWNLOADING) {
 		p->command = command;
 		if (command == CMD_STOP)
@@ -728,14 +724,11 @@ static void remove_map_line(int id)
 int aa3_dcds_delete_package(void *sdk, int id)
 {
 	package_t *p;
+	int rc;
 	char path[4200];
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	if (p->status == ST_DOWNLOADING || p->script_running) {
 		pthread_mutex_unlock(&lock);
 		return RC_BAD_STATE;
@@ -904,17 +897,14 @@ static void *script_thread(void *arg)
 static int start_script(int id, const char *location, int install)
 {
 	package_t *p;
+	int rc;
 	script_t *s;
 	pthread_t thread;
 	char files[4200];
 	size_t len;
 
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	path_of(files, sizeof files, id, "files");
 	if (p->script_running || (install && p->status != ST_DOWNLOADED) || (!install && access(files, R_OK) != 0)) {
 		pthread_mutex_unlock(&lock);
@@ -951,13 +941,10 @@ int aa3_dcds_uninstall_downloaded_package(void *sdk, int id, const char *locatio
 int aa3_dcds_get_script_progress(void *sdk, int id, const char **op, int *percent, int *error)
 {
 	package_t *p;
+	int rc;
 	(void)sdk;
-	pthread_mutex_lock(&lock);
-	p = find(id);
-	if (!initialized || !p) {
-		pthread_mutex_unlock(&lock);
-		return initialized ? RC_BAD_PACKAGE_ID : RC_SDK_NOT_INITIALIZED;
-	}
+	if ((rc = lock_package(id, &p)) != RC_OK)
+		return rc;
 	*op = p->op;
 	*percent = p->percent;
 	*error = p->error;

@@ -87,15 +87,23 @@ namespace CynoVio.Tests
             Assert.Equal(PackageController.InstallState.INSTALL_STATE_READYTOINSTALL, controller.CoreInstallState);
         }
 
+        /// <summary>Starts the core's download under the given speed index and waits for its first bytes.</summary>
+        PackageController StartThrottledDownload(int speedIndex, ulong received, out Package core)
+        {
+            AddGame();
+            client.SetOption(@"Options\Download", "MaxDownloadSpeed", speedIndex);
+            PackageController controller = client.Start();
+            Package started = core = client.Package("core");
+            controller.DownloadPackage(started);
+            Client.WaitFor(() => started.DownloadBytesReceived > received);
+            return controller;
+        }
+
         [Fact]
         public void UsersPauseSurvivesARestartAndResumeContinues()
         {
-            AddGame();
-            client.SetOption(@"Options\Download", "MaxDownloadSpeed", 15);
-            PackageController controller = client.Start();
-            Package core = client.Package("core");
-            controller.DownloadPackage(core);
-            Client.WaitFor(() => core.DownloadBytesReceived > 10000);
+            Package core;
+            PackageController controller = StartThrottledDownload(15, 10000, out core);
             controller.PauseDownload(core, false);
             ulong kept = core.DownloadBytesReceived;
             Assert.Equal(Package.State.PACKAGE_STATE_PAUSEDOWNLOAD, core.CurrentState);
@@ -114,12 +122,8 @@ namespace CynoVio.Tests
         [Fact]
         public void ForcedPauseGoesOnAfterARestart()
         {
-            AddGame();
-            client.SetOption(@"Options\Download", "MaxDownloadSpeed", 16);
-            PackageController controller = client.Start();
-            Package core = client.Package("core");
-            controller.DownloadPackage(core);
-            Client.WaitFor(() => core.DownloadBytesReceived > 0);
+            Package core;
+            PackageController controller = StartThrottledDownload(16, 0, out core);
             controller.PauseDownload(core, true);
 
             controller.Shutdown();
@@ -131,12 +135,8 @@ namespace CynoVio.Tests
         [Fact]
         public void StopRemovesThePartialDownload()
         {
-            AddGame();
-            client.SetOption(@"Options\Download", "MaxDownloadSpeed", 16);
-            PackageController controller = client.Start();
-            Package core = client.Package("core");
-            controller.DownloadPackage(core);
-            Client.WaitFor(() => core.DownloadBytesReceived > 0);
+            Package core;
+            PackageController controller = StartThrottledDownload(16, 0, out core);
 
             controller.StopDownload(core);
             Assert.Equal(Package.State.PACKAGE_STATE_AVAILABLE, core.CurrentState);

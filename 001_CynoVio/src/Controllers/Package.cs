@@ -238,19 +238,31 @@ namespace CynoVio.Controllers
 			}
 		}
 
-		public void Install()
+		/// <summary>
+		/// Starts the SDK's install or uninstall script; Update follows it to its end.
+		/// </summary>
+		private void RunScript(bool install)
 		{
 			lock (this)
 			{
-				installQueued = false;
+				if (install)
+					installQueued = false;
+				else
+					uninstallQueued = false;
 			}
-			Check(Program.AA3DCDSSdk.InstallDownloadedPackage(id, installLocation, desktopLocation));
+			Check(install ? Program.AA3DCDSSdk.InstallDownloadedPackage(id, installLocation, desktopLocation)
+				: Program.AA3DCDSSdk.UninstallDownloadedPackage(id, installLocation, desktopLocation));
 			lock (this)
 			{
 				scriptRunning = true;
-				scriptInstalls = true;
+				scriptInstalls = install;
 				scriptPercentComplete = 0;
 			}
+		}
+
+		public void Install()
+		{
+			RunScript(true);
 			Program.PackageStatusSave.SaveInstallDir(id, installLocation);
 			Program.PackageStatusSave.SaveDesktopDir(id, desktopLocation ?? "");
 		}
@@ -267,17 +279,7 @@ namespace CynoVio.Controllers
 
 		public void Uninstall()
 		{
-			lock (this)
-			{
-				uninstallQueued = false;
-			}
-			Check(Program.AA3DCDSSdk.UninstallDownloadedPackage(id, installLocation, desktopLocation));
-			lock (this)
-			{
-				scriptRunning = true;
-				scriptInstalls = false;
-				scriptPercentComplete = 0;
-			}
+			RunScript(false);
 		}
 
 		public void Delete()
