@@ -60,7 +60,7 @@ typedef struct {
 } package_t;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int initialized, listen_fd = -1;
+static int initialized, curl_ready, listen_fd = -1;
 static char master[512], basedir[4096];
 static int in_threshold = 999999999, out_threshold = 999999999, only_download_peers;
 static package_t **packages;
@@ -228,7 +228,9 @@ int aa3_dcds_init(void *sdk, const char *host, int master_port, const char *user
 
 	(void)sdk; (void)user; (void)password; (void)ip;
 	pthread_mutex_lock(&lock);
-	curl_global_init(CURL_GLOBAL_DEFAULT);
+	/* Once only: curl_global_init is not safe while other threads use curl. */
+	if (!curl_ready)
+		curl_ready = curl_global_init(CURL_GLOBAL_DEFAULT) == CURLE_OK;
 	snprintf(master, sizeof master, "%s:%d", host ? host : "localhost", master_port);
 	slashes(basedir, dir, sizeof basedir);
 	d = opendir(basedir);
