@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using CynoVio.Controllers;
+using CynoVio.Models;
 using Microsoft.Win32;
 
 namespace CynoVio.Tests
@@ -141,8 +142,9 @@ namespace CynoVio.Tests
 
         public void SetOption(string subKey, string name, object value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RootKey + (subKey == "" ? "" : "\\" + subKey)))
-                key.SetValue(name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String);
+            lock (RegistryConfig.SyncRoot)
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RootKey + (subKey == "" ? "" : "\\" + subKey)))
+                    key.SetValue(name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String);
         }
 
         /// <summary>Creates the parts and registers the callbacks; the controller is not started.</summary>

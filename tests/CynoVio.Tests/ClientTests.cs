@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using CynoVio.Controllers;
+using CynoVio.Models;
 using Microsoft.Win32;
 using Xunit;
 using State = CynoVio.Controllers.PackageController.ServerConnectState;
@@ -167,8 +168,8 @@ namespace CynoVio.Tests
             controller.InstallPackage(core, folder, null);
             Client.WaitFor(() => core.CurrentState == Package.State.PACKAGE_STATE_INSTALLED);
             Assert.True(File.Exists(Path.Combine(folder, "System", "ArmyOps.exe")));
-            Assert.True(Program.PackageStatusSave.LoadInstalledState(core.ID));
-            Assert.Equal(folder + "\\", Program.PackageStatusSave.LoadInstallDir(core.ID));
+            Assert.True(RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstalledState(core.ID)));
+            Assert.Equal(folder + "\\", RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstallDir(core.ID)));
 
             controller.InstallPackage(editor, folder, null);
             Client.WaitFor(() => editor.CurrentState == Package.State.PACKAGE_STATE_INSTALLED);
@@ -188,7 +189,7 @@ namespace CynoVio.Tests
             controller.UninstallPackage(core, folder, null);
             Client.WaitFor(() => core.CurrentState == Package.State.PACKAGE_STATE_READYTOINSTALL);
             Assert.False(File.Exists(Path.Combine(folder, "System", "ArmyOps.exe")));
-            Assert.False(Program.PackageStatusSave.LoadInstalledState(core.ID));
+            Assert.False(RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstalledState(core.ID)));
 
             controller.DeletePackage(core);
             Assert.Equal(Package.State.PACKAGE_STATE_AVAILABLE, core.CurrentState);

@@ -61,7 +61,7 @@ namespace CynoVio.Controllers
 			Update();
 			// A partial download that the user did not pause (a forced pause, or the client was
 			// closed) goes on after a restart.
-			if (sdkStatus == AA3_DCDS_SDK_DEF.PackageState.AA3_DCDS_PACKAGE_STATUS_PARTIAL_DOWNLOAD && !Program.PackageStatusSave.LoadPausedState(id))
+			if (sdkStatus == AA3_DCDS_SDK_DEF.PackageState.AA3_DCDS_PACKAGE_STATUS_PARTIAL_DOWNLOAD && !RegistryConfig.Locked(() => Program.PackageStatusSave.LoadPausedState(id)))
 				downloadQueued = true;
 		}
 
@@ -154,7 +154,7 @@ namespace CynoVio.Controllers
 			{
 				knownStatus = rc >= 0;
 				sdkStatus = status;
-				installed = Program.PackageStatusSave.LoadInstalledState(id);
+				installed = RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstalledState(id));
 			}
 			Check(rc);
 			Check(Program.AA3DCDSSdk.GetDownloadProgress(id, ref bytesTotal, ref bytesReceived, ref bytesUploaded, ref timeRemaining,
@@ -172,7 +172,7 @@ namespace CynoVio.Controllers
 				if (error == 0)
 				{
 					installed = scriptInstalls;
-					Program.PackageStatusSave.SaveInstalledState(id, scriptInstalls);
+					RegistryConfig.Locked(() => Program.PackageStatusSave.SaveInstalledState(id, scriptInstalls));
 				}
 			}
 			Check(rc);
@@ -206,14 +206,14 @@ namespace CynoVio.Controllers
 				downloadQueued = false;
 			}
 			if (!forcedPause)
-				Program.PackageStatusSave.SavePausedState(id, true);
+				RegistryConfig.Locked(() => Program.PackageStatusSave.SavePausedState(id, true));
 			Check(Program.AA3DCDSSdk.PauseDownload(id));
 			Update();
 		}
 
 		public void ResumeDownload()
 		{
-			Program.PackageStatusSave.SavePausedState(id, false);
+			RegistryConfig.Locked(() => Program.PackageStatusSave.SavePausedState(id, false));
 			Download();
 		}
 
@@ -223,7 +223,7 @@ namespace CynoVio.Controllers
 			{
 				downloadQueued = false;
 			}
-			Program.PackageStatusSave.SavePausedState(id, false);
+			RegistryConfig.Locked(() => Program.PackageStatusSave.SavePausedState(id, false));
 			Check(Program.AA3DCDSSdk.StopDownload(id));
 			Update();
 		}
@@ -263,8 +263,10 @@ namespace CynoVio.Controllers
 		public void Install()
 		{
 			RunScript(true);
-			Program.PackageStatusSave.SaveInstallDir(id, installLocation);
-			Program.PackageStatusSave.SaveDesktopDir(id, desktopLocation ?? "");
+			RegistryConfig.Locked(delegate {
+				Program.PackageStatusSave.SaveInstallDir(id, installLocation);
+				Program.PackageStatusSave.SaveDesktopDir(id, desktopLocation ?? "");
+			});
 		}
 
 		public void QueueUninstall(string location, string desktopPath)
@@ -285,7 +287,7 @@ namespace CynoVio.Controllers
 		public void Delete()
 		{
 			Check(Program.AA3DCDSSdk.DeletePackage(id));
-			Program.PackageStatusSave.SavePausedState(id, false);
+			RegistryConfig.Locked(() => Program.PackageStatusSave.SavePausedState(id, false));
 			Update();
 		}
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using CynoVio.Controllers;
+using CynoVio.Models;
 using DMSoft;
 using Tools=CynoVio.Util.Tools;
 
@@ -26,7 +27,7 @@ namespace CynoVio.Controls {
         Tools.disableContainerControl(this);
         return;
       }
-      folderLabel.Text = "Installed in: " + Program.PackageStatusSave.LoadInstallDir(p.ID);
+      folderLabel.Text = "Installed in: " + RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstallDir(p.ID));
       Tools.enableContainerControl(this);
       if (p.CurrentState != Package.State.PACKAGE_STATE_INSTALLED)
         Tools.disableContainerControl(uninstallButton);
@@ -37,7 +38,9 @@ namespace CynoVio.Controls {
     private void uninstallButton_Click(object sender, EventArgs e) {
       Package p = (Package)Tag;
       try {
-        Program.PkgController.UninstallPackage(p, Program.PackageStatusSave.LoadInstallDir(p.ID), Program.PackageStatusSave.LoadDesktopDir(p.ID));
+        string installDir = RegistryConfig.Locked(() => Program.PackageStatusSave.LoadInstallDir(p.ID));
+        string desktopDir = RegistryConfig.Locked(() => Program.PackageStatusSave.LoadDesktopDir(p.ID));
+        Program.PkgController.UninstallPackage(p, installDir, desktopDir);
       }
       catch (Exception ex) {
         MessageBox.Show(ex.Message);

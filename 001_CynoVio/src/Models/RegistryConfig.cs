@@ -15,31 +15,54 @@ namespace CynoVio.Models
 		private const string DownloadKeyName = "Options\\Download";
 		private const string GameKeyName = "Game";
 
+		/// <summary>
+		/// Under Mono, closing a key drops the values of every other open key of the same name,
+		/// so the client's threads take this lock for each use of the registry.
+		/// </summary>
+		public static readonly object SyncRoot = new object();
+
 		private string gameInstallDir;
 		private System.Version gameVersion;
 		private string aasmDir;
 
 		public RegistryConfig()
 		{
-			Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + DownloadKeyName).Close();
-			Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + GameKeyName).Close();
+			lock (SyncRoot)
+			{
+				Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + DownloadKeyName).Close();
+				Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + GameKeyName).Close();
+			}
 			LoadGameKeys();
+		}
+
+		public static T Locked<T>(Func<T> use)
+		{
+			lock (SyncRoot)
+				return use();
+		}
+
+		public static void Locked(Action use)
+		{
+			lock (SyncRoot)
+				use();
 		}
 
 		private object Read(string subKey, string name, object defaultValue)
 		{
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey == null ? RootKeyName : RootKeyName + "\\" + subKey))
-			{
-				return key == null ? defaultValue : key.GetValue(name, defaultValue);
-			}
+			lock (SyncRoot)
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey == null ? RootKeyName : RootKeyName + "\\" + subKey))
+				{
+					return key == null ? defaultValue : key.GetValue(name, defaultValue);
+				}
 		}
 
 		private void Write(string subKey, string name, object value, RegistryValueKind kind)
 		{
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey == null ? RootKeyName : RootKeyName + "\\" + subKey))
-			{
-				key.SetValue(name, value, kind);
-			}
+			lock (SyncRoot)
+				using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey == null ? RootKeyName : RootKeyName + "\\" + subKey))
+				{
+					key.SetValue(name, value, kind);
+				}
 		}
 
 		/// <summary>
