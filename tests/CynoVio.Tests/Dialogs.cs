@@ -25,7 +25,7 @@ namespace CynoVio.Tests
             timer.Tick += delegate {
                 foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
                 {
-                    if (!form.Modal || form.DialogResult != DialogResult.None)
+                    if (form.InvokeRequired || !form.Modal || form.DialogResult != DialogResult.None)
                         continue;
                     FieldInfo field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     Texts.Add(field != null ? (string)field.GetValue(form) : form.Text);
