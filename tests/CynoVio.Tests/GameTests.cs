@@ -44,6 +44,7 @@ namespace CynoVio.Tests
         public void GameDownloadInstallLaunchAndUninstall()
         {
             client.Server.AddPackage(1, "aa2", "2.8.0.0", "core", "System/ArmyOps.exe", "#!/bin/sh\ntouch launched\n", "System/AAEditor.exe", "#!/bin/sh\ntouch edited\n");
+            client.Server.AddPackage(2, "aa2", "2.8.0.0", "maps", "Maps/a.map", "m");
             PackageController controller = client.Start();
             string folder = Temp.NewFolder();
             Assert.Equal(PackageController.UninstallResult.UNINSTALL_RESULT_NOTINSTALLED, controller.UninstallGame());
@@ -76,6 +77,9 @@ namespace CynoVio.Tests
             SetGameKeys(folder, "2.8.0.0");
             Assert.Equal(PackageController.UninstallResult.UNINSTALL_RESULT_SUCCESS, controller.UninstallGame());
             Client.WaitFor(() => !File.Exists(Path.Combine(folder, "System", "ArmyOps.exe")));
+            // The add-on that was never installed passes quietly.
+            Client.WaitFor(() => client.Package("maps").CurrentState == Package.State.PACKAGE_STATE_AVAILABLE);
+            Assert.Empty(client.Errors);
         }
 
         [Fact]

@@ -113,13 +113,15 @@ namespace CynoVio.Tests
         [InlineData(true, new[] { DialogResult.No }, 1, true, true)]
         public void UninstallAsksThenRemovesCacheAndImages(bool withMap, DialogResult[] answers, int questions, bool cacheKept, bool imagesKept)
         {
-            string cache = Temp.NewFolder();
+            Registry.LocalMachine.CreateSubKey(RootKey).Close();
+            NewInstaller().Install(new Hashtable());
+            // The client's first start after the install settles where its cache lies.
+            CynoVio.Program.CreateParts();
+            string cache = CynoVio.Program.RegistryConfig.DCDSDownloadLocation;
             Directory.CreateDirectory(Path.Combine(cache, "dcds"));
             if (withMap)
                 File.WriteAllText(Path.Combine(cache, "dcds", "aa_data.fmap"), "");
             Directory.CreateDirectory(Path.Combine(installDir, "Images"));
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RootKey + @"\Options\Download"))
-                key.SetValue("DownloadCachePath", cache);
 
             using (Dialogs dialogs = new Dialogs(answers))
             {

@@ -279,8 +279,19 @@ namespace CynoVio.Controllers
 			}
 		}
 
+		/// <summary>
+		/// UninstallGame queues every add-on of the version: one that is not installed passes quietly.
+		/// </summary>
 		public void Uninstall()
 		{
+			lock (this)
+			{
+				if (!installed)
+				{
+					uninstallQueued = false;
+					return;
+				}
+			}
 			RunScript(false);
 		}
 

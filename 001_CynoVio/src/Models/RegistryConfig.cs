@@ -29,7 +29,12 @@ namespace CynoVio.Models
 		{
 			lock (SyncRoot)
 			{
-				Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + DownloadKeyName).Close();
+				using (RegistryKey download = Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + DownloadKeyName))
+				{
+					// The installer's Uninstall finds the cache through this value alone.
+					if (download.GetValue("DownloadCachePath") == null)
+						download.SetValue("DownloadCachePath", InstallDir, RegistryValueKind.String);
+				}
 				Registry.LocalMachine.CreateSubKey(RootKeyName + "\\" + GameKeyName).Close();
 			}
 			LoadGameKeys();
