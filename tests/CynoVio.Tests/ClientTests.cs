@@ -66,6 +66,12 @@ namespace CynoVio.Tests
             client.Server.Start();
             controller.Connect();
             Assert.Equal(State.CONNECT_STATE_CONNECTED, controller.ConnectStatus);
+
+            // Init runs again with the repositories loaded, as after a cache repair.
+            controller.Init();
+            controller.Init();
+            Assert.Equal(State.CONNECT_STATE_CONNECTED, controller.ConnectStatus);
+            Assert.Equal(new[] { "aa2" }, controller.Repositories.Keys);
         }
 
         [Fact]

@@ -115,11 +115,24 @@ namespace CynoVio.Tests
             string game = Path.Combine(Temp.NewFolder(), "ArmyOps");
             File.Copy("/bin/sleep", game);
             Temp.MakeExecutable(game);
+            bool churn = true;
+            // Other processes that end while the worker looks for the game must not stop it.
+            System.Threading.Thread spawner = new System.Threading.Thread(delegate() {
+                while (churn)
+                    using (Process other = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false }))
+                        other.WaitForExit();
+            });
+            spawner.Start();
             using (Process running = Process.Start(new ProcessStartInfo(game, "30") { UseShellExecute = false }))
             {
                 Client.WaitFor(() => core.DownloadRecentBps > 0 && core.DownloadRecentBps < 7000);
+                System.Threading.Thread.Sleep(3000);
                 running.Kill();
             }
+            churn = false;
+            spawner.Join();
+            Assert.Empty(client.Errors);
+            Assert.False(client.Closed);
         }
     }
 }

@@ -709,7 +709,7 @@ namespace CynoVio.Controllers
 					{
 						Repository repository = new Repository();
 						repository.Init(repositoryName);
-						repositories.Add(repositoryName, repository);
+						repositories[repositoryName] = repository;
 					}
 
 //check for out of date self-updater
@@ -754,13 +754,15 @@ if (repositories.ContainsKey("aadc")==true)
 					P.Close();
 				}
 
-				if (ListLengthOriginal>0)
+				// Stop waiting too when the install has ended without the installer seen running.
+				if (ListLengthOriginal>0 || !NewestVersion.IsPackageInstalling(UpdatePackageName))
 				{
 					break;
 				}
 				else
 				{
 					Thread.Sleep(100);
+					NewestVersion.Packages[UpdatePackageName].Update();
 				}
 			}
 
@@ -956,11 +958,9 @@ if (repositories.ContainsKey("aadc")==true)
 						}
 						
 						String address = "http://"+Program.RegistryConfig.DCDSMasterHost+":"+Program.RegistryConfig.DCDSImagePort;
-						wc.DownloadFile(address+"/aa.dcds.image.version",path+"aa.dcds.image.version");
-						file = File.OpenText(path+"aa.dcds.image.version");
-						newDCDSVersion = file.ReadLine();
-						file.Close();
-						file.Dispose();
+						// The version is saved once every listed file has come, so a failed pass is tried again.
+						String versionText = wc.DownloadString(address+"/aa.dcds.image.version");
+						newDCDSVersion = new StringReader(versionText).ReadLine();
 
 						if(!newDCDSVersion.Equals(oldDCDSVersion))
 						{
@@ -971,15 +971,22 @@ if (repositories.ContainsKey("aadc")==true)
 						{
 							wc.DownloadFile(address + "/aa.dcds.image.list",path+"aa.dcds.image.list");
 							file = File.OpenText(path+"aa.dcds.image.list");
-							while(!file.EndOfStream)
+							try
 							{
-								String filename = file.ReadLine();
-								if (!IsInsideFolder(path, path+filename))
-									continue;
-								wc.DownloadFile(address + "/" + filename,path+filename);
+								while(!file.EndOfStream)
+								{
+									String filename = file.ReadLine();
+									if (!IsInsideFolder(path, path+filename))
+										continue;
+									wc.DownloadFile(address + "/" + filename,path+filename);
+								}
 							}
-							file.Close();
-							file.Dispose();
+							finally
+							{
+								file.Close();
+								file.Dispose();
+							}
+							File.WriteAllText(path+"aa.dcds.image.version", versionText);
 
 							//Copy files over to America's Army poster folder if the game is installed and the folder exists
 							if (Program.RegistryConfig.GameInstallDir!=null)
@@ -1144,7 +1151,7 @@ if (repositories.ContainsKey("aadc")==true)
 
 					if (connectStatus == ServerConnectState.CONNECT_STATE_CONNECTED)
 					{
-						Process[] L=Process.GetProcesses();
+						Process[] L=Process.GetProcessesByName("ArmyOps");
 						Boolean AApID = false;
 						foreach (Process P in L)
 						{
@@ -1331,13 +1338,15 @@ if (repositories.ContainsKey("aadc")==true)
 													P.Close();
 												}
 
-												if (ListLengthOriginal>0)
+												// Stop waiting too when the install has ended without the installer seen running.
+												if (ListLengthOriginal>0 || !NewestVersion.IsPackageInstalling(UpdatePackageName))
 												{
 													break;
 												}
 												else
 												{
 													Thread.Sleep(100);
+													NewestVersion.Packages[UpdatePackageName].Update();
 												}
 											}
 
@@ -1560,7 +1569,7 @@ if (repositories.ContainsKey("aadc")==true)
 			{
 				TotalBytesToDownload=TotalBytesToDownload+ReqPackage.DownloadBytesTotal;
 			}
-			if ( GetDiskFreeSpaceEx(null, out FreeBytesAvailable, out TotalNumberOfBytes, out TotalNumberOfFreeBytes) == true)
+			if ( GetDiskFreeSpaceEx(Program.RegistryConfig.DCDSDownloadLocation, out FreeBytesAvailable, out TotalNumberOfBytes, out TotalNumberOfFreeBytes) == true)
 			{
 				if (FreeBytesAvailable<TotalBytesToDownload)
 				{
