@@ -78,10 +78,17 @@ public class MyInstallerClass : System.Configuration.Install.Installer
                             GetPrivateProfileString("pidread", "Project", "", buffer, (uint)buffer.Capacity, this.Context.Parameters["sourceDir"] + "pidread.ini");
                             string project = buffer.ToString();
                             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create("http://datupload.example/ebridge/main/sdm.servlets.common.EbridgeDatUpload?datcontent=project_id|" + project + "|%3bcomponents|cid|0|%3bserial|serial|" + line + "|1000000000000|%3b%25%25");
-                            // Only the request is sent. The response body is not read.
-                            HttpWebResponse res = (HttpWebResponse)req.GetResponse();
+                            // Only the request is sent. The response body is not read. A failed upload is shown
+                            // to the user but does not fail the install.
+                            try {
+                                HttpWebResponse res = (HttpWebResponse)req.GetResponse();
+                                res.Close();
+                            } catch (WebException ex) {
+                                MessageBox.Show(ex.ToString());
+                            }
                         }
                     }
+                    SR.Close();
                 } else if (File.Exists(this.Context.Parameters["sourceDir"] + "dist.ini")) {
                     StringBuilder buffer = new StringBuilder(32);
                     // The default "1000" is used when the Distribution section or the PartnerId

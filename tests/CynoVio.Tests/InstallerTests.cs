@@ -53,8 +53,10 @@ namespace CynoVio.Tests
             Assert.Equal(expected, File.ReadAllText(Path.Combine(DataFolder, "distribution")));
         }
 
-        [Fact]
-        public void InstallWithPidreadSendsTheDiscIdToTheUploadAddress()
+        [Theory]
+        [InlineData("200 OK", 0)]
+        [InlineData("500 Internal Server Error", 1)]
+        public void InstallWithPidreadSendsTheDiscIdToTheUploadAddress(string status, int messages)
         {
             Registry.LocalMachine.CreateSubKey(RootKey).Close();
             File.Copy(Path.Combine(Temp.StubsFolder, "pidread.exe"), Path.Combine(sourceDir, "pidread.exe"));
@@ -69,7 +71,7 @@ namespace CynoVio.Tests
                 {
                     NetworkStream stream = client.GetStream();
                     request = Uri.UnescapeDataString(new StreamReader(stream).ReadLine());
-                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                     stream.Write(answer, 0, answer.Length);
                 }
             });
@@ -78,7 +80,12 @@ namespace CynoVio.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
             try
             {
-                NewInstaller().Install(new Hashtable());
+                // A failed upload is shown, and the install goes on.
+                using (Dialogs dialogs = new Dialogs(DialogResult.OK))
+                {
+                    NewInstaller().Install(new Hashtable());
+                    Assert.Equal(messages, dialogs.Texts.Count);
+                }
             }
             finally
             {
