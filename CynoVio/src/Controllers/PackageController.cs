@@ -144,7 +144,7 @@ namespace CynoVio.Controllers
 		#region public members
 		public PackageController()
 		{
-			repositories = new SortedList<string, Repository>((IComparer<string>)StringComparer.CurrentCulture);
+			repositories = new SortedList<string, Repository>(StringComparer.CurrentCulture);
 			
 			selfUpdateWarningActivated = true;
 
@@ -320,7 +320,7 @@ namespace CynoVio.Controllers
 
 		private void RepairDownloadCacheWorker()
 		{
-			bool RestoreFreeSuccess = false;
+			bool RestoreFailed = false;
 			if (File.Exists(Program.RegistryConfig.DCDSDownloadLocation+"\\dcds\\aa_data.fmap"))
 			{
 				int FAASDKError=Program.AA3DCDSRestore.RestoreFmap(Program.RegistryConfig.DCDSDownloadLocation + "\\dcds");
@@ -330,24 +330,24 @@ namespace CynoVio.Controllers
 					{
 						repairStatus=RepairState.REPAIR_STATE_FAILED;
 					}
-					if (FAASDKError==-11)
+					if (FAASDKError==(int)AA3_DCDS_SDK_DEF.ErrorCode.AA3_DCDS_RC_FILE_ACCESS_ERROR)
 					{
 						return;
 					}
 					else //Error in restore
 					{
-						RestoreFreeSuccess=true;
+						RestoreFailed=true;
 					}
 				}
 
 				FAASDKError=Program.AA3DCDSRestore.FreeRestore();
 				if (FAASDKError!=0)
 				{
-					RestoreFreeSuccess=true;
+					RestoreFailed=true;
 				}
 			}
 
-			if (RestoreFreeSuccess==false)
+			if (RestoreFailed==false)
 			{
 				lock(this)
 				{
@@ -413,7 +413,7 @@ namespace CynoVio.Controllers
 
 		private void DefragDownloadCacheWorker()
 		{
-			bool DefragFreeSuccess=false;
+			bool DefragFailed=false;
 			
 			if (File.Exists(Program.RegistryConfig.DCDSDownloadLocation+"\\dcds\\aa_data.fmap"))
 			{
@@ -424,24 +424,24 @@ namespace CynoVio.Controllers
 					{
 						defragStatus=DefragState.DEFRAG_STATE_FAILED;
 					}
-					if (FAASDKError==-11)
+					if (FAASDKError==(int)AA3_DCDS_SDK_DEF.ErrorCode.AA3_DCDS_RC_FILE_ACCESS_ERROR)
 					{
 						return;
 					}
 					else
 					{
-						DefragFreeSuccess=true;
+						DefragFailed=true;
 					}
 				}
 
 				FAASDKError=Program.AA3DCDSRestore.FreeRestore();
 				if (FAASDKError!=0)
 				{
-					DefragFreeSuccess=true;
+					DefragFailed=true;
 				}
 			}
 
-			if (DefragFreeSuccess==false)
+			if (DefragFailed==false)
 			{
 				lock(this)
 				{
@@ -584,7 +584,7 @@ namespace CynoVio.Controllers
 				FAASDKError = UsePeerToPeer(Program.RegistryConfig.UsePeerToPeer);
 				if(FAASDKError != (int)AA3_DCDS_SDK_DEF.ErrorCode.AA3_DCDS_RC_OK)
 				{
-					if(FAASDKError == -34)
+					if(FAASDKError == (int)AA3_DCDS_SDK_DEF.ErrorCode.AA3_DCDS_RC_SDK_NOT_INITIALIZED)
 					{
 						lock(this)
 						{
@@ -1001,9 +1001,9 @@ if (repositories.ContainsKey("aadc")==true)
 									//Copy over new files
 									DirectoryInfo DInfo = new DirectoryInfo(path);
 									FileInfo[] Files = DInfo.GetFiles("*");
-									foreach (FileInfo File in Files)
+									foreach (FileInfo PosterFile in Files)
 									{
-										File.CopyTo(Path.Combine(Program.RegistryConfig.GameInstallDir + "\\System\\DynamicContent\\Posters",File.Name), true);
+										PosterFile.CopyTo(Path.Combine(Program.RegistryConfig.GameInstallDir + "\\System\\DynamicContent\\Posters",PosterFile.Name), true);
 									}
 								}
 							}
@@ -1115,8 +1115,8 @@ if (repositories.ContainsKey("aadc")==true)
 						}
 						case ServerConnectState.CONNECT_STATE_CONNECTED:
 						{
-							int temp;
-							if(!InternetGetConnectedState(out temp, 0))
+							int description;
+							if(!InternetGetConnectedState(out description, 0))
 							{
 								lock(this)
 								{
@@ -1128,8 +1128,8 @@ if (repositories.ContainsKey("aadc")==true)
 
 						case ServerConnectState.CONNECT_STATE_LOSTCONNECTION:
 						{
-							int temp;
-							if(InternetGetConnectedState(out temp, 0))
+							int description;
+							if(InternetGetConnectedState(out description, 0))
 							{
 								lock(this)
 								{
@@ -1151,18 +1151,18 @@ if (repositories.ContainsKey("aadc")==true)
 
 					if (connectStatus == ServerConnectState.CONNECT_STATE_CONNECTED)
 					{
-						Process[] L=Process.GetProcessesByName("ArmyOps");
-						Boolean AApID = false;
-						foreach (Process P in L)
+						Process[] PList=Process.GetProcessesByName("ArmyOps");
+						Boolean AAIsRunning = false;
+						foreach (Process P in PList)
 						{
 							if(P.ProcessName.Equals("ArmyOps"))
 							{
-								AApID=true;
+								AAIsRunning=true;
 							}
 							P.Close();
 							P.Dispose();
 						}
-						if(AApID == true)
+						if(AAIsRunning == true)
 						{
 							//America's Army is running, keep transfers low
 							Program.AA3DCDSSdk.SetThrottlingValues(2000, 5000, -1, true);
