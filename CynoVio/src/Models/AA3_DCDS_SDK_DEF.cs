@@ -395,7 +395,6 @@ namespace CynoVio.Models
 		{
 			string			news_string;
 			IntPtr			news_pointer;
-			news_pointer = new IntPtr();
 			
 			news_pointer = aa3_dcds_get_news(this,ref size);
 			// PtrToStringAnsi reads up to the first null byte, so size does not limit what is

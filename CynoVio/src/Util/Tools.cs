@@ -166,7 +166,7 @@ namespace CynoVio.Util
 			foreach(IPAddress ipaddr in localIPs)
 			{
 				// Get 1st IPv4 Address...
-				if (ipaddr.AddressFamily.ToString() == System.Net.Sockets.AddressFamily.InterNetwork.ToString())
+				if (ipaddr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
 				{
 					myip = ipaddr.ToString();
 					break;
