@@ -39,7 +39,7 @@ public class MyInstallerClass : System.Configuration.Install.Installer
             return;
         } else {
             // get common application data directory
-            string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+            string commonAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
 
             // write installDir as registry value
             rk.SetValue("InstallDir", this.Context.Parameters["installDir"], RegistryValueKind.String);
@@ -52,8 +52,8 @@ public class MyInstallerClass : System.Configuration.Install.Installer
                         && File.Exists(this.Context.Parameters["sourceDir"] + "pidread.ini")) {
                     // The distribution file below is written into this folder, so it must exist
                     // before pidread.exe runs.
-                    if (!Directory.Exists(localAppData + @"\" + this.Context.Parameters["productName"])) {
-                        Directory.CreateDirectory(localAppData + @"\" + this.Context.Parameters["productName"]);
+                    if (!Directory.Exists(commonAppData + @"\" + this.Context.Parameters["productName"])) {
+                        Directory.CreateDirectory(commonAppData + @"\" + this.Context.Parameters["productName"]);
                     }
                     Process p = new Process();
                     p.StartInfo.UseShellExecute = true;
@@ -62,12 +62,12 @@ public class MyInstallerClass : System.Configuration.Install.Installer
                     // The first argument is the first character of sourceDir, the drive letter
                     // ("D:\" gives "D"). The second is the quoted product data folder.
                     p.StartInfo.Arguments = this.Context.Parameters["sourceDir"].Substring(0, 1) + " \""
-                        + localAppData + @"\" + this.Context.Parameters["productName"] + "\"";
+                        + commonAppData + @"\" + this.Context.Parameters["productName"] + "\"";
                     p.Start();
                     // Wait for the process to exit so the distribution file is complete before it
                     // is read.
                     p.WaitForExit();
-                    StreamReader SR = File.OpenText(localAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution");
+                    StreamReader SR = File.OpenText(commonAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution");
                     // An empty file or empty first line skips the project lookup and the request.
                     if (SR.Peek() >= 0) {
                         string line = SR.ReadLine();
@@ -98,10 +98,10 @@ public class MyInstallerClass : System.Configuration.Install.Installer
 
                     // write distributionId to the product's data directory
                     try {
-                        if (!Directory.Exists(localAppData + @"\" + this.Context.Parameters["productName"])) {
-                            Directory.CreateDirectory(localAppData + @"\" + this.Context.Parameters["productName"]);
+                        if (!Directory.Exists(commonAppData + @"\" + this.Context.Parameters["productName"])) {
+                            Directory.CreateDirectory(commonAppData + @"\" + this.Context.Parameters["productName"]);
                         }
-                        File.WriteAllText(localAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution", distributionId);
+                        File.WriteAllText(commonAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution", distributionId);
                     } catch (Exception ex) {
                         // A write failure is shown to the user but does not fail the install.
                         MessageBox.Show(ex.ToString());
@@ -109,11 +109,11 @@ public class MyInstallerClass : System.Configuration.Install.Installer
                 } else {
                     // write default distributionId to the product's data directory
                     try {
-                        if (!Directory.Exists(localAppData + @"\" + this.Context.Parameters["productName"])) {
-                            Directory.CreateDirectory(localAppData + @"\" + this.Context.Parameters["productName"]);
+                        if (!Directory.Exists(commonAppData + @"\" + this.Context.Parameters["productName"])) {
+                            Directory.CreateDirectory(commonAppData + @"\" + this.Context.Parameters["productName"]);
                         }
                         // This is the same default id that the dist.ini lookup falls back to.
-                        File.WriteAllText(localAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution", "1000");
+                        File.WriteAllText(commonAppData + @"\" + this.Context.Parameters["productName"] + @"\distribution", "1000");
                     } catch (Exception ex) {
                         MessageBox.Show(ex.ToString());
                     }
@@ -131,7 +131,7 @@ public class MyInstallerClass : System.Configuration.Install.Installer
 
         // This opens the client's download options read-only. Without them there is no cache to
         // offer for removal.
-        RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\Example Publisher\Example Game Deploy Client\Options\Download", false);
+        RegistryKey rk = Registry.LocalMachine.OpenSubKey(Constants.DCRootRegistryKey + @"\Options\Download", false);
         if (rk == null) {
             return;
         } else {
